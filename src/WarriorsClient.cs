@@ -151,7 +151,7 @@ public sealed class WarriorsClient : Form {
         status.Text = "正在连接游戏服…";
         try {
             // CheckGame blocks for up to about 7 seconds per step, so it runs off the UI thread.
-            await Task.Run(new Action(CheckGame));
+            await Task.Run(CheckGame);
             Func<string, string> escape = Uri.EscapeDataString;
             string parameters = config.resourceBaseUrl + "GameLoader.swf?account=" + escape(name) +
                 "&ip=" + escape(config.gameHost) + "&port=" + config.gamePort + "&url=" + escape(config.resourceBaseUrl) +
